@@ -31,7 +31,7 @@ public sealed class ControllerKeyboardPlugin : BaseUnityPlugin {
     }
 
     void OnDestroy() {
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(_harmony.Id);
         Instance = null;
     }
 }
