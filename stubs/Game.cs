@@ -137,6 +137,7 @@ public class TextInput : MonoBehaviour
         m_inputField.text = string.Empty;
         m_panel.SetActive(true);
         m_inputField.Select();
+        m_inputField.ActivateInputField();
         Debug.Log($"TextInput: \"{topic}\" asked, at most {charLimit} characters");
     }
     public void OnEnter()

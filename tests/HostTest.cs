@@ -13,8 +13,13 @@ public abstract class HostTest
     protected readonly GameHost Host = new GameHost();
 
     /// <summary>Runs the commands and returns what the last one printed.</summary>
-    protected string Run(params string[] commands) => commands.Select(Host.Run).Last();
+    protected string Run(params string[] commands)
+    {
+        string last = null;
+        foreach (var command in commands) last = Host.Run(command);
+        return last;
+    }
 
     /// <summary>Runs the commands and returns all they printed.</summary>
-    protected string RunAll(params string[] commands) => string.Concat(commands.Select(Host.Run));
+    protected string RunAll(params string[] commands) => string.Concat(commands.Select(Host.Run).ToList());
 }
