@@ -42,6 +42,8 @@ public class KeyboardTests : HostTest
         Assert.Contains("focused: ChatInput \"QwER1!y\"", typed);
         Assert.Contains("preview: QwER1!y|", typed);
         Assert.Contains("mode: abc", typed);
+        // Pointer clicks on keys leave the field selected.
+        Assert.Contains("selected: ChatInput", typed);
     }
 
     [Fact]
