@@ -62,7 +62,6 @@ namespace UnityEngine
             for (var t = transform; t is not null; t = t.parent) if (t.gameObject.GetComponent<T>() is T found) return found;
             return default;
         }
-        public T GetComponentInChildren<T>() => Engine.Subtree(this).SelectMany(g => g.m_components).OfType<T>().FirstOrDefault();
     }
 
     public class Component : Object
@@ -71,8 +70,6 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
     }
 
     public class Transform : Component, IEnumerable
