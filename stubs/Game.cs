@@ -55,7 +55,7 @@ public class Character : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyDamage(float damage)
     {
-        m_health = Mathf.Max(0f, m_health - Mathf.Max(0f, damage));
+        m_health = Mathf.Max(0f, m_health - damage);
         Debug.Log($"{gameObject.name}: hit for {damage}, health {m_health}");
     }
 }

@@ -42,9 +42,9 @@ namespace UnityEngine
         public bool activeInHierarchy => m_active && !m_destroyed && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value)
         {
-            bool was = activeInHierarchy;
+            var wasActive = Engine.Subtree(this).Where(g => g.activeInHierarchy).ToList();
             m_active = value;
-            if (was && !activeInHierarchy) foreach (var b in Engine.Subtree(this).SelectMany(g => g.m_components).OfType<MonoBehaviour>()) Engine.Send(b, "OnDisable");
+            foreach (var b in wasActive.Where(g => !g.activeInHierarchy).SelectMany(g => g.m_components).OfType<MonoBehaviour>()) Engine.Send(b, "OnDisable");
         }
         public Component AddComponent(Type type) => Attach((Component)Activator.CreateInstance(type, true));
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -170,6 +170,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> s_objects = new List<GameObject>();
         internal static readonly List<Object> s_doomed = new List<Object>();
         static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
+        static readonly Dictionary<Type, int> s_order = new Dictionary<Type, int>();
 
         public static void Frame()
         {
@@ -202,7 +203,7 @@ namespace UnityEngine
 
         // Stable ordering keeps creation order among behaviours of the same execution order.
         static List<MonoBehaviour> Behaviours() => s_objects.SelectMany(g => g.m_components).OfType<MonoBehaviour>()
-            .OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0).ToList();
+            .OrderBy(b => s_order.TryGetValue(b.GetType(), out int order) ? order : s_order[b.GetType()] = b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0).ToList();
 
         internal static IEnumerable<GameObject> Subtree(GameObject go) => new[] { go }.Concat(go.transform.m_children.SelectMany(c => Subtree(c.gameObject)));
 
