@@ -254,7 +254,7 @@ namespace ControllerKeyboard
                 // Code points 32 to 126 are the printable ASCII range. Every key label and every
                 // inserted character must have a glyph before the atlas is frozen.
                 for (int i = 32; i < 127; i++) required += (char)i;
-                if (!_readableFont.TryAddCharacters(required + "€…", out string missing, false))
+                if (!_readableFont.TryAddCharacters(required + "€£…", out string missing, false))
                     throw new InvalidOperationException("Missing keyboard glyphs: " + missing);
                 // If 'a' and 'A' map to the same glyph, the font has no real lower case and the
                 // case modes would look identical.

@@ -1,4 +1,6 @@
 using System.Linq;
+using TMPro;
+using UnityEngine;
 using UnityEngine.EventSystems;
 using Xunit;
 
@@ -44,6 +46,10 @@ public class KeyboardTests : HostTest
         Assert.Contains("mode: abc", typed);
         // Pointer clicks on keys leave the field selected.
         Assert.Contains("selected: ChatInput", typed);
+        // The extra symbols page (Y, still on) has the pound key, and its glyph is in the frozen atlas.
+        Run("click 123");
+        var pound = Resources.FindObjectsOfTypeAll<TMP_Text>().Single(t => t.text == "£" && t.gameObject.activeInHierarchy);
+        Assert.True(pound.font.characterLookupTable.ContainsKey('£'));
     }
 
     [Fact]
