@@ -68,17 +68,17 @@ namespace ControllerKeyboard
         private static MethodInfo _leftStickXMethod;
         private static MethodInfo _leftStickYMethod;
         private static bool _axisLookupLogged;
-        private Selectable _perfPreviewTarget;
-        private string _perfPreviewText;
-        private int _perfPreviewCaret;
-        private TMP_InputField.ContentType _perfPreviewContent;
-        private TMP_InputField.InputType _perfPreviewInput;
-        private bool _perfVisualValid;
-        private int _perfVisual_selected;
-        private bool _perfVisual_upper;
-        private bool _perfVisual_capsLock;
-        private int _perfVisual_pressed;
-        private float _perfVisual_pressedUntil;
+        private Selectable _drawnTarget;
+        private string _drawnText;
+        private int _drawnCaret;
+        private TMP_InputField.ContentType _drawnContent;
+        private TMP_InputField.InputType _drawnInput;
+        private bool _drawnKeysValid;
+        private int _drawnSelected;
+        private bool _drawnUpper;
+        private bool _drawnCapsLock;
+        private int _drawnPressed;
+        private float _drawnPressedUntil;
         private bool _extraSymbols;
         private int _keyboardHeld;
         private int _keyboardDown;
@@ -174,12 +174,12 @@ namespace ControllerKeyboard
             if (_target == null) return;
             // Skips the rebuild when target, text, caret and password mode are unchanged since the
             // last draw.
-            if (_target == _perfPreviewTarget && KeyboardInput.Text(_target) == _perfPreviewText && KeyboardInput.Focus(_target) == _perfPreviewCaret && KeyboardInput.Content(_target) == _perfPreviewContent && KeyboardInput.Input(_target) == _perfPreviewInput) return;
-            _perfPreviewTarget = _target;
-            _perfPreviewText = KeyboardInput.Text(_target);
-            _perfPreviewCaret = KeyboardInput.Focus(_target);
-            _perfPreviewContent = KeyboardInput.Content(_target);
-            _perfPreviewInput = KeyboardInput.Input(_target);
+            if (_target == _drawnTarget && KeyboardInput.Text(_target) == _drawnText && KeyboardInput.Focus(_target) == _drawnCaret && KeyboardInput.Content(_target) == _drawnContent && KeyboardInput.Input(_target) == _drawnInput) return;
+            _drawnTarget = _target;
+            _drawnText = KeyboardInput.Text(_target);
+            _drawnCaret = KeyboardInput.Focus(_target);
+            _drawnContent = KeyboardInput.Content(_target);
+            _drawnInput = KeyboardInput.Input(_target);
             if (_target == null || _preview == null) return;
             string value = KeyboardInput.Text(_target) ?? string.Empty;
             int caret = Mathf.Clamp(KeyboardInput.Focus(_target), 0, value.Length);
@@ -380,7 +380,7 @@ namespace ControllerKeyboard
         }
         private void RebuildKeys()
         {
-            _perfVisualValid = false;
+            _drawnKeysValid = false;
             // Destroy is deferred to the end of the frame, so the lists are cleared here and
             // rebuilt from the new keys rather than from children.
             foreach (Transform child in _keyRoot) UnityEngine.Object.Destroy(child.gameObject);
@@ -615,9 +615,9 @@ namespace ControllerKeyboard
         private void UpdateSelection()
         {
             // The cache is used only once the press animation has finished, because
-            // _perfVisualValid is false while it runs. This redraws every frame for 0.16 s after a
+            // _drawnKeysValid is false while it runs. This redraws every frame for 0.16 s after a
             // press.
-            if (_perfVisualValid && _selected == _perfVisual_selected && _upper == _perfVisual_upper && _capsLock == _perfVisual_capsLock && _pressed == _perfVisual_pressed && _pressedUntil == _perfVisual_pressedUntil) return;
+            if (_drawnKeysValid && _selected == _drawnSelected && _upper == _drawnUpper && _capsLock == _drawnCapsLock && _pressed == _drawnPressed && _pressedUntil == _drawnPressedUntil) return;
             for (int i = 0; i < _keyImages.Count; i++)
             {
                 var image = _keyImages[i];
@@ -631,7 +631,7 @@ namespace ControllerKeyboard
                 image.rectTransform.anchoredPosition = _keyPositions[i] + new Vector2(0f, -5f * pressure);
                 image.rectTransform.localScale = Vector3.one * (1f - 0.055f * pressure);
             }
-            _perfVisual_selected = _selected; _perfVisual_upper = _upper; _perfVisual_capsLock = _capsLock; _perfVisual_pressed = _pressed; _perfVisual_pressedUntil = _pressedUntil; _perfVisualValid = Time.unscaledTime >= _pressedUntil;
+            _drawnSelected = _selected; _drawnUpper = _upper; _drawnCapsLock = _capsLock; _drawnPressed = _pressed; _drawnPressedUntil = _pressedUntil; _drawnKeysValid = Time.unscaledTime >= _pressedUntil;
         }
 
         private void ActivateSelected()
