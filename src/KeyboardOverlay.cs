@@ -247,8 +247,7 @@ namespace ControllerKeyboard
                     using (var output = new FileStream(_fontCachePath, FileMode.Truncate, FileAccess.Write, FileShare.None))
                         stream.CopyTo(output);
                 }
-                string tempFont = _fontCachePath;
-                _readableFont = TMP_FontAsset.CreateFontAsset(tempFont, 0, 64, 8, UnityEngine.TextCore.LowLevel.GlyphRenderMode.SDFAA, 1024, 1024);
+                _readableFont = TMP_FontAsset.CreateFontAsset(_fontCachePath, 0, 64, 8, UnityEngine.TextCore.LowLevel.GlyphRenderMode.SDFAA, 1024, 1024);
                 if (_readableFont == null) throw new InvalidOperationException("Bundled font could not be loaded");
                 string required = "";
                 // Code points 32 to 126 are the printable ASCII range. Every key label and every
@@ -258,7 +257,7 @@ namespace ControllerKeyboard
                     throw new InvalidOperationException("Missing keyboard glyphs: " + missing);
                 // If 'a' and 'A' map to the same glyph, the font has no real lower case and the
                 // case modes would look identical.
-                if (_readableFont.characterLookupTable[(uint)'a'].glyphIndex == _readableFont.characterLookupTable[(uint)'A'].glyphIndex)
+                if (_readableFont.characterLookupTable['a'].glyphIndex == _readableFont.characterLookupTable['A'].glyphIndex)
                     throw new InvalidOperationException("Lowercase glyph validation failed");
                 // With a static atlas, no glyphs are added at runtime; the characters above are
                 // the full set.
