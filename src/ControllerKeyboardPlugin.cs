@@ -37,12 +37,12 @@ public sealed class ControllerKeyboardPlugin : BaseUnityPlugin {
 }
 
 [HarmonyPatch(typeof(TMP_InputField), nameof(TMP_InputField.ActivateInputField))]
-static class CustomFieldFocus_ActivateInputField {
+static class TmpFieldFocus_ActivateInputField {
     static void Postfix(TMP_InputField __instance) => KeyboardOverlay.RememberActivatedInput(__instance);
 }
 
 [HarmonyPatch(typeof(TMP_InputField), nameof(TMP_InputField.OnSelect))]
-static class CustomFieldFocus_OnSelect {
+static class TmpFieldFocus_OnSelect {
     static void Postfix(TMP_InputField __instance) => KeyboardOverlay.RememberActivatedInput(__instance);
 }
 
